@@ -1,0 +1,9 @@
+namespace Privobex.ProGet.ProGetDeploy.Remote
+{
+    public enum WindowsServiceAccount
+    {
+        LocalSystem,
+        LocalService,
+        NetworkService
+    }
+}
