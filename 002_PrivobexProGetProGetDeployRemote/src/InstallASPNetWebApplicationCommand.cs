@@ -6,7 +6,7 @@ using Microsoft.Web.Administration;
 
 namespace Privobex.ProGet.ProGetDeploy.Remote
 {
-    [Cmdlet(VerbsData.Install, "ASPNetWebApplication")]
+    [Cmdlet(VerbsLifecycle.Install, "ASPNetWebApplication")]
     public sealed class InstallASPNetWebApplicationCommand : InstallComponentCommandBase
     {
         [Parameter]

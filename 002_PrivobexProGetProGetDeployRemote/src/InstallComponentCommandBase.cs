@@ -41,16 +41,16 @@ namespace Privobex.ProGet.ProGetDeploy.Remote
 
         protected void CopyFiles(string sourcePath, string targetPath)
         {
-            var source = sourcePath.Replace('/', '\\');
-            if (!source.EndsWith("\\"))
+            var source = sourcePath.Replace('/', Path.DirectorySeparatorChar);
+            if (!source.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                source += "\\";
+                source += Path.DirectorySeparatorChar;
             }
 
-            var target = targetPath.Replace('/', '\\');
-            if (!target.EndsWith("\\"))
+            var target = targetPath.Replace('/', Path.DirectorySeparatorChar);
+            if (!target.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                target += "\\";
+                target += Path.DirectorySeparatorChar;
             }
 
             foreach (var d in Directory.GetDirectories(sourcePath, "*", SearchOption.AllDirectories))

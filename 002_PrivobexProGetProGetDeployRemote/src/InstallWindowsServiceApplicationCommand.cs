@@ -5,7 +5,7 @@ using System.ServiceProcess;
 
 namespace Privobex.ProGet.ProGetDeploy.Remote
 {
-    [Cmdlet(VerbsData.Install, "WindowsServiceApplication")]
+    [Cmdlet(VerbsLifecycle.Install, "WindowsServiceApplication")]
     public sealed class InstallWindowsServiceApplicationCommand : InstallComponentCommandBase
     {
         [Parameter]

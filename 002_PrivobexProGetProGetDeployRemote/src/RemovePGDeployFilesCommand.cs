@@ -37,7 +37,7 @@ namespace Privobex.ProGet.ProGetDeploy.Remote
             {
                 try
                 {
-                    File.Delete(Path.Combine(Path.GetTempPath(), "pgdeploy_hdars\\vars.xml"));
+                    File.Delete(Path.Combine(Path.GetTempPath(), "pgdeploy_hdars", "vars.xml"));
                 }
                 catch { }
             }
