@@ -43,6 +43,22 @@ namespace Privobex.ProGet.ProGetDeploy.Tests
         }
 
         [Fact]
+        public void ConfigTransformTargetTransformsConfigBeforeValuesAreReplaced()
+        {
+            var source = this.CreateSource("<configuration><add key=\"db\" value=\"local\" /></configuration>");
+            File.WriteAllText(
+                Path.Combine(source, "web.Release.config"),
+                "<configuration xmlns:xdt=\"http://schemas.microsoft.com/XML-Document-Transform\">"
+                + "<add key=\"db\" value=\"${DbServer}\" xdt:Transform=\"SetAttributes(value)\" xdt:Locator=\"Match(key)\" /></configuration>");
+            var target = Path.Combine(this.root, "site");
+
+            Module.Run(SetConfigVars + $"Install-ASPNetWebApplication -Name Transformed -SourcePath '{source}' -TargetPath '{target}' -ConfigTransformTarget Release");
+
+            Assert.Contains("value=\"db01\"", File.ReadAllText(Path.Combine(target, "web.config")));
+            Assert.False(File.Exists(Path.Combine(target, "web.Release.config")));
+        }
+
+        [Fact]
         public void InstallWindowsServiceApplicationCreatesServiceThenFindsItAgain()
         {
             var source = this.CreateSource("<configuration />");

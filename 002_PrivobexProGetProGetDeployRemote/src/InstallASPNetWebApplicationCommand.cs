@@ -48,6 +48,7 @@ namespace Privobex.ProGet.ProGetDeploy.Remote
             }
 
             this.CopyFiles(this.SourcePath, this.TargetPath);
+            this.ApplyConfigTransforms(this.TargetPath);
 
             if (!this.DoNotReplaceConfigValues)
             {

@@ -51,6 +51,7 @@ namespace Privobex.ProGet.ProGetDeploy.Remote
             }
 
             this.CopyFiles(this.SourcePath, this.TargetPath);
+            this.ApplyConfigTransforms(this.TargetPath);
 
             if (!this.DoNotReplaceConfigValues)
             {
