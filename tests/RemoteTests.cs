@@ -59,13 +59,13 @@ namespace Privobex.ProGet.ProGetDeploy.Tests
         }
 
         [Fact]
-        public void InstallWindowsServiceApplicationCreatesServiceThenFindsItAgain()
+        public void InstallWindowsServiceApplicationCreatesServiceThenFindsItRunningOrStopped()
         {
             var source = this.CreateSource("<configuration />");
             var target = Directory.CreateDirectory(Path.Combine(this.root, "service")).FullName;
-            var service = Path.Combine(Environment.GetEnvironmentVariable("SERVICECONTROL_STUB_DIR"), "Worker");
 
             Module.Run($"Install-WindowsServiceApplication -Name Worker -SourcePath '{source}' -TargetPath '{target}' -ExeName app.exe -Arguments '--port 5000'");
+            var service = Path.Combine(Environment.GetEnvironmentVariable("SERVICECONTROL_STUB_DIR"), "Worker");
 
             Assert.Equal($"\"{target}/app.exe\" --port 5000", File.ReadAllText(Path.Combine(service, "binPath")));
             Assert.Equal("Running", File.ReadAllText(Path.Combine(service, "status")));
@@ -74,6 +74,10 @@ namespace Privobex.ProGet.ProGetDeploy.Tests
             Module.Run($"Install-WindowsServiceApplication -Name Worker -SourcePath '{source}'");
 
             Assert.True(File.Exists(Path.Combine(target, "web.config")));
+            Assert.Equal("Running", File.ReadAllText(Path.Combine(service, "status")));
+
+            File.WriteAllText(Path.Combine(service, "status"), "Stopped");
+            Module.Run($"Install-WindowsServiceApplication -Name Worker -SourcePath '{source}'");
             Assert.Equal("Running", File.ReadAllText(Path.Combine(service, "status")));
         }
 

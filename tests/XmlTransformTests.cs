@@ -9,7 +9,7 @@ namespace Privobex.ProGet.ProGetDeploy.Tests
     {
         [Theory]
         [InlineData("<a k='9' xdt:Transform='Replace' />", "<a k=\"9\" /><a k=\"2\" /><b />")]
-        [InlineData("<b n='new' xdt:Transform='Insert' />", "<a k=\"1\" x=\"y\" /><a k=\"2\" /><b /><b n=\"new\" />")]
+        [InlineData("<c xdt:Transform='Insert' />", "<a k=\"1\" x=\"y\" /><a k=\"2\" /><b /><c />")]
         [InlineData("<c xdt:Transform='InsertBefore(/configuration/b)' />", "<a k=\"1\" x=\"y\" /><a k=\"2\" /><c /><b />")]
         [InlineData("<c xdt:Transform='InsertAfter(/configuration/a)' />", "<a k=\"1\" x=\"y\" /><c /><a k=\"2\" /><b />")]
         [InlineData("<a xdt:Transform='Remove' />", "<a k=\"2\" /><b />")]

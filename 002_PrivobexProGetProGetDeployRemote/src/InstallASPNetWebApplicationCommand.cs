@@ -7,7 +7,7 @@ using Microsoft.Web.Administration;
 namespace Privobex.ProGet.ProGetDeploy.Remote
 {
     [Cmdlet(VerbsLifecycle.Install, "ASPNetWebApplication")]
-    public sealed class InstallASPNetWebApplicationCommand : InstallComponentCommandBase
+    public sealed class InstallASPNetWebApplicationCommand : InstallComponentCommandBase, IDisposable
     {
         [Parameter]
         public string[] Bindings { get; set; }
@@ -56,10 +56,8 @@ namespace Privobex.ProGet.ProGetDeploy.Remote
             }
         }
 
-        protected override void EndProcessing()
+        public void Dispose()
         {
-            base.EndProcessing();
-
             if (this.serverManager != null)
             {
                 this.serverManager.Dispose();

@@ -238,6 +238,6 @@ namespace Privobex.ProGet.ProGetDeploy.Remote
             return "^" + Regex.Escape(root) + "\\.(?<1>.+)\\.config$";
         }
 
-        private static readonly Regex ConfigReplacerRegex = new Regex(@"\$({(?<1>[^}]+)}|(?<1>\S+))", RegexOptions.ExplicitCapture);
+        private static readonly Regex ConfigReplacerRegex = new Regex(@"\$({(?<1>[^}]+)}|(?<1>\w+))", RegexOptions.ExplicitCapture);
     }
 }

@@ -38,7 +38,10 @@ namespace Privobex.ProGet.ProGetDeploy.Remote
             {
                 using (var service = new ServiceController(this.Name))
                 {
-                    service.Stop();
+                    if (service.Status != ServiceControllerStatus.Stopped)
+                    {
+                        service.Stop();
+                    }
                     stopped = true;
                     service.WaitForStatus(ServiceControllerStatus.Stopped);
                 }

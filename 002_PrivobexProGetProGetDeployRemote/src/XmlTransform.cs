@@ -86,7 +86,7 @@ namespace Privobex.ProGet.ProGetDeploy.Remote
                             attributeList = (transformMatch.Groups[2].Value ?? string.Empty).Split(',').Select(s => s.Trim()).ToList();
                         }
 
-                        var elements = ApplyLocator(baseDocument, element);
+                        var elements = ApplyLocator(baseDocument, transformType == XmlTransformType.Insert ? element.Parent : element);
                         if (elements.Any())
                         {
                             switch (transformType)
@@ -95,8 +95,7 @@ namespace Privobex.ProGet.ProGetDeploy.Remote
                                     elements.First().ReplaceWith(CopyElement(element));
                                     break;
                                 case XmlTransformType.Insert:
-                                    foreach (var e in elements)
-                                        e.Parent.Add(CopyElement(element));
+                                    elements.First().Add(CopyElement(element));
                                     break;
                                 case XmlTransformType.Remove:
                                     elements.First().Remove();
@@ -191,7 +190,7 @@ namespace Privobex.ProGet.ProGetDeploy.Remote
                     selector = "[" + string.Join(" and ", locatorMatch.Groups[2].Value.Split(',')
                         .Select(s => s.Trim())
                         .Join(element.Attributes(), s => s, a => a.Name.ToString(), (s, a) => a)
-                        .Select(a => string.Format("@{0}='{1}'", a.Name, a.Value.Replace("'", "&apos;")))
+                        .Select(a => string.Format(a.Value.Contains("'") ? "@{0}=\"{1}\"" : "@{0}='{1}'", a.Name, a.Value))
                         .ToArray())
                         + "]";
                 }

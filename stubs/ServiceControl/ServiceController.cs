@@ -1,7 +1,7 @@
 // Stand-in for System.ServiceProcess.ServiceController, the client of Windows' service control manager, which throws
 // off Windows. A service exists once the sc.exe stand-in beside this file created it: a folder of its name in the state
 // folder that the environment variable SERVICECONTROL_STUB_DIR names, else servicecontrol-stub in the temp folder.
-// Start and Stop record the status there; no process of the service is started.
+// Start and Stop record the status there, and Stop throws for a stopped service as Windows does; no process is started.
 using System.IO;
 
 namespace System.ServiceProcess
@@ -22,6 +22,14 @@ namespace System.ServiceProcess
             this.path = Path.Combine(state, name);
         }
 
+        public ServiceControllerStatus Status
+        {
+            get
+            {
+                return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), File.ReadAllText(Path.Combine(this.path, "status")));
+            }
+        }
+
         public void Start()
         {
             this.SetStatus(ServiceControllerStatus.Running);
@@ -29,6 +37,11 @@ namespace System.ServiceProcess
 
         public void Stop()
         {
+            if (this.Status == ServiceControllerStatus.Stopped)
+            {
+                throw new InvalidOperationException(string.Format("Cannot stop {0} service on computer '.'.", Path.GetFileName(this.path)));
+            }
+
             this.SetStatus(ServiceControllerStatus.Stopped);
         }
 

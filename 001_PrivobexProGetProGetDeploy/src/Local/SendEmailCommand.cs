@@ -6,7 +6,7 @@ using System.Net.Mime;
 namespace Privobex.ProGet.ProGetDeploy.Local
 {
     [Cmdlet(VerbsCommunications.Send, "Email")]
-    public sealed class SendEmailCommand : PSCmdlet
+    public sealed class SendEmailCommand : PSCmdlet, System.IDisposable
     {
         private SmtpClient client;
 
@@ -68,7 +68,7 @@ namespace Privobex.ProGet.ProGetDeploy.Local
             this.client.Send(message);
             this.WriteHost("Email sent.");
         }
-        protected override void EndProcessing()
+        public void Dispose()
         {
             if (this.client != null)
                 this.client.Dispose();
