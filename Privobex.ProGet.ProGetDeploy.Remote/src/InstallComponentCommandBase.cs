@@ -84,7 +84,7 @@ namespace Privobex.ProGet.ProGetDeploy.Remote
                 try
                 {
                     this.WriteHost($"Deleting {file}");
-                    System.IO.File.Delete(file);
+                    File.Delete(file);
                 }
                 catch { }
             }
@@ -234,7 +234,7 @@ namespace Privobex.ProGet.ProGetDeploy.Remote
 
         private static string GetRootConfigRegex(string fileName)
         {
-            string root = fileName.Substring(0, fileName.Length - (".config").Length);
+            string root = fileName.Substring(0, fileName.Length - ".config".Length);
             return "^" + Regex.Escape(root) + "\\.(?<1>.+)\\.config$";
         }
 

@@ -109,9 +109,9 @@ namespace Privobex.ProGet.ProGetDeploy.Remote
                                     {
                                         foreach (string attName in attributeList)
                                         {
-                                            var attValue = e.Attribute(attName);
-                                            if (attValue != null)
-                                                attValue.Remove();
+                                            var attribute = e.Attribute(attName);
+                                            if (attribute != null)
+                                                attribute.Remove();
                                         }
                                     }
                                     break;
@@ -176,10 +176,10 @@ namespace Privobex.ProGet.ProGetDeploy.Remote
         private static string GetElementLocatorPath(XElement element)
         {
             var selector = string.Empty;
-            var transformAttribute = (string)element.Attribute(Locator);
-            if (!string.IsNullOrEmpty(transformAttribute))
+            var locatorAttribute = (string)element.Attribute(Locator);
+            if (!string.IsNullOrEmpty(locatorAttribute))
             {
-                var locatorMatch = LocatorRegex.Match(transformAttribute);
+                var locatorMatch = LocatorRegex.Match(locatorAttribute);
                 string locatorType = locatorMatch.Groups[1].Value;
                 if (string.Equals(locatorType, "Condition", StringComparison.OrdinalIgnoreCase))
                 {
